@@ -1,8 +1,5 @@
 namespace Dot.StreamObject
 {
-    /// <summary>
-    /// 标准错误类型.
-    /// </summary>
     public enum ExceptionTypes
     {
         Unknown,

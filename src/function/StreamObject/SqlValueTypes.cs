@@ -1,8 +1,5 @@
 namespace Dot.StreamObject
 {
-    /// <summary>
-    /// SQL 值的书写类型.
-    /// </summary>
     public enum SqlValueTypes
     {
         Boolean,

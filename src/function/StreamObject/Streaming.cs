@@ -3,9 +3,6 @@ using System.Data;
 
 namespace Dot.StreamObject
 {
-    /// <summary>
-    /// 数据流的基类,各数据库厂商的实现由此派生.
-    /// </summary>
     public abstract class Streaming
     {
         public string Vendor { get; set; }
