@@ -1,4 +1,4 @@
-// SQL Server 的替身(stand-in):System.Data.SqlClient 用到的 TDS 7.4,语句在共享的内存 SQLite 库上执行.
+// SQL Server 的替身(stand-in):SqlClient 用到的 TDS,语句在内存 SQLite 上执行.
 using System;
 using System.IO;
 using System.Net;
@@ -20,7 +20,6 @@ namespace Stubs
             Thread.Sleep(Timeout.Infinite);
         }
 
-        // 在 127.0.0.1 上监听,port 为 0 时取空闲端口
         public static int Start(int port)
         {
             keeper = Open();
@@ -63,16 +62,23 @@ namespace Stubs
                     } while ((h[1] & 1) == 0);
                     BinaryWriter w = new BinaryWriter(reply, Encoding.Unicode);
                     if (h[0] == 0x12) w.Write((byte)0xFF);
+                    else if (h[0] == 0x0E)
+                    {
+                        // 事务:5 开始、7 提交、8 回滚
+                        int t = request.ToArray()[BitConverter.ToInt32(request.ToArray())];
+                        new SqliteCommand(t == 5 ? "BEGIN" : t == 7 ? "COMMIT" : "ROLLBACK", db).ExecuteNonQuery();
+                        w.Write(new byte[] { 0xE3, 11, 0, (byte)(t == 5 ? 8 : t + 2), 8, 1, 0, 0, 0, 0, 0, 0, 0, 0 });
+                        Done(w, 0, 0);
+                    }
                     else if (h[0] != 0x10) lock (keeper) Execute(db.CreateCommand(), w, request.ToArray(), h[0] == 3);
                     else
                     {
-                        // 排序规则(collation)、LOGINACK、DONE
+                        // collation、LOGINACK、DONE
                         w.Write(new byte[] { 0xE3, 8, 0, 7, 5, 9, 4, 0xD0, 0, 0x34, 0, 0xAD, 24, 0, 1, 0x74, 0, 0, 4, 7 });
                         w.Write("standin".ToCharArray());
                         w.Write(new byte[] { 1, 0, 0, 0 });
                         Done(w, 0, 0);
                     }
-                    // 回复切成至多 4096 字节的包
                     byte[] d = reply.ToArray();
                     for (int p = 0, id = 1, n; p < d.Length; p += n)
                     {
@@ -87,7 +93,6 @@ namespace Stubs
             }
         }
 
-        // 执行 SQL batch 或 sp_executesql 的 RPC(语句、声明、参数)
         private static void Execute(SqliteCommand cmd, BinaryWriter w, byte[] b, bool rpc)
         {
             int p = BitConverter.ToInt32(b, 0);
@@ -117,13 +122,12 @@ namespace Stubs
                     if (k == 0) sql = (string)value;
                     else if (k > 1 && !unbound) cmd.Parameters.AddWithValue(name, value);
                 }
-                sql = Regex.Replace(sql, @"^SELECT TOP (\d+)(.*)$", "SELECT$2 LIMIT $1", RegexOptions.Singleline);
+                sql = Regex.Replace(sql, @"^SELECT( DISTINCT)? TOP (\d+) (?!DISTINCT)(.*)$", "SELECT$1 $3 LIMIT $2", RegexOptions.Singleline);
                 cmd.CommandText = Regex.Replace(sql.Replace("@@IDENTITY", "last_insert_rowid()"), @"\bN'", "'");
                 using SqliteDataReader r = cmd.ExecuteReader();
                 do
                 {
                     if (r.FieldCount == 0) continue;
-                    // 列的类型由第一行的值决定:整数为 INTN 8,其余为 NVARCHAR(4000)
                     bool[] integer = new bool[r.FieldCount];
                     w.Write((byte)0x81);
                     w.Write((short)r.FieldCount);
@@ -153,7 +157,6 @@ namespace Stubs
             }
             catch (Exception e)
             {
-                // 按 SQL Server 的错误号报告
                 int n = e.Message.StartsWith("Must add values") ? 8178 : !(e is SqliteException se) ? 50000
                     : se.SqliteExtendedErrorCode switch { 1299 => 515, 787 => 547, 1555 or 2067 => 2627, _ => 50000 };
                 Error(w, n, e.Message);
