@@ -1,6 +1,8 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
 using Xunit;
 
 namespace Dot.StreamObject.Tests
@@ -9,11 +11,10 @@ namespace Dot.StreamObject.Tests
     {
         private static readonly int Port = Stubs.SqlServer.Start(0);
 
-        // 连接替身,建表并放入 a、b、c 三行
         private static MsSqlServer Connect(string table)
         {
             MsSqlServer db = new MsSqlServer();
-            db.Initialize("Provider=SQLOLEDB.1;Server=127.0.0.1," + Port + ";User ID=sa");
+            db.Initialize("Provider=SQLOLEDB.1;Server=127.0.0.1," + Port + ";User ID=sa;Password=secret");
             db.Connection.Open();
             new SqlCommand("CREATE TABLE " + table + " (id INTEGER PRIMARY KEY, name TEXT NOT NULL); INSERT INTO "
                 + table + " (name) VALUES (N'a'), (N'b'), (N'c')", (SqlConnection)db.Connection).ExecuteNonQuery();
@@ -44,7 +45,7 @@ namespace Dot.StreamObject.Tests
         public void AsDataTableTakesTop()
         {
             MsSqlServer db = Connect("t3");
-            Assert.Equal(2, db.AsDataTable(new SqlCommand("SELECT * FROM t3"), 2).Rows.Count);
+            Assert.Equal(2, db.AsDataTable(new SqlCommand("SELECT DISTINCT name FROM t3"), 2).Rows.Count);
             Assert.Equal(3, db.AsDataTable(new SqlCommand("SELECT * FROM t3"), 0).Rows.Count);
         }
 
@@ -59,16 +60,21 @@ namespace Dot.StreamObject.Tests
         public void GetDataRowGivesFirstRowOrNull()
         {
             MsSqlServer db = Connect("t5");
+            db.Transaction = db.Connection.BeginTransaction();
             Assert.Equal("b", db.GetDataRow(new SqlCommand("SELECT name FROM t5 WHERE id > 1"))["name"]);
             Assert.Null(db.GetDataRow(new SqlCommand("SELECT name FROM t5 WHERE id > 3")));
+            db.Transaction.Rollback();
         }
 
         [Fact]
         public void GetAdapterFillsDataSet()
         {
+            MsSqlServer db = Connect("t6");
+            db.Transaction = db.Connection.BeginTransaction();
             DataSet ds = new DataSet();
-            Connect("t6").GetAdapter(new SqlCommand("SELECT * FROM t6")).Fill(ds);
+            db.GetAdapter(new SqlCommand("SELECT * FROM t6")).Fill(ds);
             Assert.Equal(3, ds.Tables[0].Rows.Count);
+            db.Transaction.Rollback();
         }
 
         [Fact]
@@ -98,7 +104,6 @@ namespace Dot.StreamObject.Tests
             Assert.Equal(ExceptionTypes.Unknown, db.ErrorHandler(new InvalidOperationException(), out message));
         }
 
-        // 带一个没有值的参数 @name 执行
         private static ExceptionTypes Fail(MsSqlServer db, string sql, out string message)
         {
             SqlCommand cmd = new SqlCommand(sql);
@@ -112,7 +117,10 @@ namespace Dot.StreamObject.Tests
         {
             MsSqlServer db = Connect("t9");
             db.DbName = "test";
+            StringWriter trace = new StringWriter();
+            Trace.Listeners.Add(new TextWriterTraceListener(trace));
             Streaming copy = db.GetCopy();
+            Assert.DoesNotContain("secret", trace.ToString());
             Assert.Equal("test" + db.ConnectionString, copy.DbName + copy.ConnectionString);
             Assert.NotSame(db.Connection, copy.Connection);
         }

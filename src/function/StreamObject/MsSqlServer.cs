@@ -19,7 +19,7 @@ namespace Dot.StreamObject
 
         private MsSqlServer(string name, string connectionString)
         {
-            ZZTrace.Sql(ZFILE_NAME, name + " ...new MsSqlServer *******************" + connectionString);
+            ZZTrace.Sql(ZFILE_NAME, name + " ...new MsSqlServer *******************" + new SqlConnectionStringBuilder(connectionString) { Password = "" });
             base.Vendor = ZFILE_NAME;
             base.QuotationMarksStart = "[";
             base.QuotationMarksEnd = "]";
@@ -40,7 +40,7 @@ namespace Dot.StreamObject
             {
                 if (sql.StartsWith("SELECT"))
                 {
-                    sql = "SELECT TOP " + top.ToString() + sql.Substring(6);
+                    sql = sql.Insert(sql.StartsWith("SELECT DISTINCT ") ? 15 : 6, " TOP " + top.ToString());
                 }
             }
             cmd.CommandText = sql;
@@ -57,7 +57,7 @@ namespace Dot.StreamObject
                 string sql = cmd.CommandText;
                 if (sql.StartsWith("SELECT"))
                 {
-                    sql = "SELECT TOP " + top.ToString() + sql.Substring(6);
+                    sql = sql.Insert(sql.StartsWith("SELECT DISTINCT ") ? 15 : 6, " TOP " + top.ToString());
                 }
                 cmd.CommandText = sql;
             }
@@ -142,6 +142,7 @@ namespace Dot.StreamObject
             SqlDataAdapter da = new SqlDataAdapter();
             da.SelectCommand = (System.Data.SqlClient.SqlCommand)cmd;
             cmd.Connection = base.Connection;
+            cmd.Transaction = base.Transaction;
             return da;
         }
 
@@ -158,6 +159,7 @@ namespace Dot.StreamObject
         public override DataRow GetDataRow(IDbCommand cmd)
         {
             cmd.Connection = base.Connection;
+            cmd.Transaction = base.Transaction;
             System.Data.SqlClient.SqlDataAdapter adc = new System.Data.SqlClient.SqlDataAdapter();
             adc.SelectCommand = (System.Data.SqlClient.SqlCommand)cmd;
             DataTable dtbTemp = new DataTable();
