@@ -25,7 +25,7 @@ namespace Dot.StreamObject
             base.QuotationMarksEnd = "]";
             base.UnicodePrefix = "N";
             base.ConnectionString = connectionString;
-            base.Connection = new System.Data.SqlClient.SqlConnection(connectionString);
+            base.Connection = new SqlConnection(connectionString);
             base.DbName = name;
         }
 
@@ -75,12 +75,12 @@ namespace Dot.StreamObject
         public override ExceptionTypes ErrorHandler(Exception e, out string message)
         {
             message = "";
-            if (!(e is System.Data.SqlClient.SqlException))
+            if (!(e is SqlException))
             {
                 message = "";
                 return ExceptionTypes.Unknown;
             }
-            System.Data.SqlClient.SqlException se = (System.Data.SqlClient.SqlException)e;
+            SqlException se = (SqlException)e;
             int i;
             for (i = 0; i < se.Errors.Count; i++)
             {
@@ -140,7 +140,7 @@ namespace Dot.StreamObject
         public override IDataAdapter GetAdapter(IDbCommand cmd)
         {
             SqlDataAdapter da = new SqlDataAdapter();
-            da.SelectCommand = (System.Data.SqlClient.SqlCommand)cmd;
+            da.SelectCommand = (SqlCommand)cmd;
             cmd.Connection = base.Connection;
             cmd.Transaction = base.Transaction;
             return da;
@@ -160,8 +160,8 @@ namespace Dot.StreamObject
         {
             cmd.Connection = base.Connection;
             cmd.Transaction = base.Transaction;
-            System.Data.SqlClient.SqlDataAdapter adc = new System.Data.SqlClient.SqlDataAdapter();
-            adc.SelectCommand = (System.Data.SqlClient.SqlCommand)cmd;
+            SqlDataAdapter adc = new SqlDataAdapter();
+            adc.SelectCommand = (SqlCommand)cmd;
             DataTable dtbTemp = new DataTable();
             adc.Fill(dtbTemp);
             if (dtbTemp.Rows.Count > 0)
@@ -183,14 +183,14 @@ namespace Dot.StreamObject
         public override void Initialize(string connectionString)
         {
             base.ConnectionString = connectionString.Replace("Provider=SQLOLEDB.1;", "");
-            System.Data.SqlClient.SqlConnection conn;
+            SqlConnection conn;
             try
             {
-                conn = new System.Data.SqlClient.SqlConnection(base.ConnectionString);
+                conn = new SqlConnection(base.ConnectionString);
                 base.Connection = conn;
                 base.Connection.Open();
             }
-            catch (System.Data.SqlClient.SqlException e)
+            catch (SqlException e)
             {
                 //SQL Server 不存在或访问被拒绝。
                 try
@@ -199,11 +199,11 @@ namespace Dot.StreamObject
                     {
                         base.Connection.Close();
                     }
-                    conn = new System.Data.SqlClient.SqlConnection(base.ConnectionString + ";Pooling=false");
+                    conn = new SqlConnection(base.ConnectionString + ";Pooling=false");
                     base.Connection = conn;
                     base.Connection.Open();
                 }
-                catch (System.Data.SqlClient.SqlException e1)
+                catch (SqlException e1)
                 {
                     if (e1.Number == 17)
                     {
