@@ -183,11 +183,9 @@ namespace Dot.StreamObject
         public override void Initialize(string connectionString)
         {
             base.ConnectionString = connectionString.Replace("Provider=SQLOLEDB.1;", "");
-            SqlConnection conn;
             try
             {
-                conn = new SqlConnection(base.ConnectionString);
-                base.Connection = conn;
+                base.Connection = new SqlConnection(base.ConnectionString);
                 base.Connection.Open();
             }
             catch (SqlException e)
@@ -199,8 +197,7 @@ namespace Dot.StreamObject
                     {
                         base.Connection.Close();
                     }
-                    conn = new SqlConnection(base.ConnectionString + ";Pooling=false");
-                    base.Connection = conn;
+                    base.Connection = new SqlConnection(base.ConnectionString + ";Pooling=false");
                     base.Connection.Open();
                 }
                 catch (SqlException e1)
